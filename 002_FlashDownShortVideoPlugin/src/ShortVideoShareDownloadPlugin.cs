@@ -25,10 +25,10 @@ public sealed class ShortVideoShareDownloadPlugin : IShareDownloadPlugin
             VerificationUrl: string.Empty,
             UserCode: string.Empty,
             DeviceCode: string.Empty,
-            QrCodeContent: string.Empty,
-            ExpiresAtUtc: null,
+            QrCodeUrl: string.Empty,
+            CreatedAtUtc: null,
             ExpiresInSeconds: 0,
-            PollIntervalSeconds: 0));
+            IntervalSeconds: 0));
     }
 
     public Task<PluginAuthStatus> CompleteAuthorizationAsync(
@@ -41,9 +41,9 @@ public sealed class ShortVideoShareDownloadPlugin : IShareDownloadPlugin
         settings.LastError = string.Empty;
         return Task.FromResult(new PluginAuthStatus(
             SettingsJson: settings.ToJson(),
-            Pending: false,
-            Expired: false,
-            Authorized: true,
+            IsPending: false,
+            IsExpired: false,
+            IsSuccess: true,
             Message: "短视频平台插件无需授权，可直接解析链接。",
             Profile: BuildProfileSnapshot(settings)));
     }
@@ -78,6 +78,13 @@ public sealed class ShortVideoShareDownloadPlugin : IShareDownloadPlugin
                 item.RequestCookieHeader,
                 item.RequestReferer,
                 item.RequestUserAgent,
+                ProxyKind: null,
+                ProxyToken: null,
+                ProxySourceUrl: null,
+                ProxyAccessToken: null,
+                ProxyFsId: null,
+                RemoteCleanupBatchId: null,
+                RemoteCleanupRootPath: null,
                 PostProcessKind: item.PostProcessKind,
                 PostProcessGroupId: item.PostProcessGroupId,
                 PostProcessRole: item.PostProcessRole,
@@ -92,10 +99,10 @@ public sealed class ShortVideoShareDownloadPlugin : IShareDownloadPlugin
     {
         return new PluginProfileSnapshot(
             SettingsJson: settings.ToJson(),
-            VipName: "无需登录",
-            VipDaysLeft: 0L,
-            UserName: "-",
+            VipType: "无需登录",
+            AccountUk: 0L,
+            AccountName: "-",
             AuthStatus: settings.AuthStatus,
-            QuotaJson: settings.LastError);
+            LastError: settings.LastError);
     }
 }
