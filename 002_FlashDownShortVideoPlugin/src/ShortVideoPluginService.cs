@@ -101,7 +101,7 @@ internal static class ShortVideoPluginService
 
     private static IEnumerable<Uri> FindLinks(string text)
     {
-        foreach (Match match in LinkPattern.Matches(text ?? string.Empty))
+        foreach (Match match in LinkPattern.Matches(text))
         {
             if (Uri.TryCreate(match.Value, UriKind.Absolute, out var uri))
             {
@@ -261,13 +261,14 @@ internal static class ShortVideoPluginService
             return headers.Remove(name, out var value) ? value : string.Empty;
         }
 
+        var url = GetString(stream, "url");
         return new ShortVideoResolvedDownload
         {
-            Url = GetString(stream, "url"),
+            Url = url,
             FileName = fileName,
             Size = GetSize(stream),
             SharePath = sharePath,
-            ResolvedUrl = GetString(stream, "url"),
+            ResolvedUrl = url,
             RequestUserAgent = TakeHeader("User-Agent"),
             RequestReferer = TakeHeader("Referer"),
             RequestCookieHeader = TakeHeader("Cookie"),
