@@ -103,8 +103,7 @@ public sealed record PluginResolvedDownload(
 {
     /// <summary>
     /// Overload without AdditionalHeaders, so calls that pass exactly the twenty-one earlier
-    /// arguments still compile. The cast on the last argument forwards to the primary constructor
-    /// with headers left null.
+    /// arguments still compile. It forwards to the primary constructor with headers left null.
     /// </summary>
     public PluginResolvedDownload(
         string Url,
@@ -150,7 +149,7 @@ public sealed record PluginResolvedDownload(
             PostProcessOutputFileName,
             PostProcessDeleteSources,
             PostProcessAutoMerge,
-            (IReadOnlyDictionary<string, string>?)null)
+            null)
     {
     }
 }
