@@ -48,13 +48,13 @@ public sealed class ShortVideoShareDownloadPlugin : IShareDownloadPlugin
             Profile: BuildProfileSnapshot(settings)));
     }
 
-    public Task<PluginProfileSnapshot?> RefreshProfileAsync(
+    public Task<PluginProfileSnapshot> RefreshProfileAsync(
         string? settingsJson,
         CancellationToken cancellationToken = default)
     {
         var settings = ShortVideoPluginSettings.FromJson(settingsJson);
         settings.AuthStatus = "无需授权";
-        return Task.FromResult<PluginProfileSnapshot?>(BuildProfileSnapshot(settings));
+        return Task.FromResult(BuildProfileSnapshot(settings));
     }
 
     public string? TryExtractPassword(string raw)
