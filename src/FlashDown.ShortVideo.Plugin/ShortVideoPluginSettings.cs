@@ -73,9 +73,7 @@ internal sealed class ShortVideoPluginSettings
             return new ShortVideoPluginSettings();
         }
 
-        ShortVideoPluginSettings? settings = JsonSerializer.Deserialize<ShortVideoPluginSettings>(json);
-
-        settings ??= new ShortVideoPluginSettings();
+        var settings = JsonSerializer.Deserialize<ShortVideoPluginSettings>(json) ?? new ShortVideoPluginSettings();
         settings.Normalize();
         return settings;
     }
